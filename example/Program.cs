@@ -44,8 +44,6 @@ namespace Workflows.TesseractModule.Example
 				job.Files.Add(file);
 			}
 
-			// The PDF renderer reads ./tessdata, so the job runs in the program's own directory.
-			Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 			using var cts = new CancellationTokenSource();
 			Console.CancelKeyPress += (sender, e) =>
 			{

@@ -200,9 +200,7 @@ namespace Workflows.TesseractModule
 					file.FileName += ".txt";
 					break;
 				case OcrFormat.Pdf:
-					// The relative "./tessdata" resolves against the working directory, not
-					// AppContext.BaseDirectory as the engine path does.
-					renderer = ResultRenderer.CreatePdfRenderer(file.FilePath, "./tessdata", false);
+					renderer = ResultRenderer.CreatePdfRenderer(file.FilePath, Path.Combine(AppContext.BaseDirectory, "tessdata"), false);
 					file.FileName += ".pdf";
 					break;
 				case OcrFormat.Tsv:
