@@ -23,6 +23,7 @@ namespace Workflows.TesseractModule
 		private WorkflowJob Job;
 		private WorkflowStep Step;
 		private TesseractEngine Engine;
+		private string TessDataPath;
 
 		//Any generated files are stored here and returned by Run
 		private List<WorkflowJobFile> NewFiles;
@@ -34,9 +35,9 @@ namespace Workflows.TesseractModule
 			Step = step;
 			Title = Job.Workflow?.Name ?? "DOC";
 
-			var tessDataPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "tessdata"));
+			TessDataPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "tessdata"));
 			// The language comes from step settings, unlike the fixed "pol" check in ModuleLoader.
-			Engine = new TesseractEngine(tessDataPath, TesseractLanguage.MapFromOcrLanguage(step.OcrLanguage), EngineMode.LstmOnly);
+			Engine = new TesseractEngine(TessDataPath, TesseractLanguage.MapFromOcrLanguage(step.OcrLanguage), EngineMode.LstmOnly);
 		}
 		/// <summary>
 		/// Run OCR on all image files according to step configuration
@@ -200,7 +201,7 @@ namespace Workflows.TesseractModule
 					file.FileName += ".txt";
 					break;
 				case OcrFormat.Pdf:
-					renderer = ResultRenderer.CreatePdfRenderer(file.FilePath, Path.Combine(AppContext.BaseDirectory, "tessdata"), false);
+					renderer = ResultRenderer.CreatePdfRenderer(file.FilePath, TessDataPath, false);
 					file.FileName += ".pdf";
 					break;
 				case OcrFormat.Tsv:
