@@ -37,7 +37,7 @@ namespace Workflows.TesseractModule
 					{
 						// The despeckled intermediate is disposed here; only the deskewed result
 						// is returned.
-						using var despeckled = pix.Despeckle("oooooC oo  ooooo", 2);
+						using var despeckled = pix.Despeckle(Pix.SEL_STR2, 2);
 						result = despeckled.Deskew();
 						LastDespeckleResult = true;
 					}
