@@ -158,15 +158,14 @@ namespace Workflows.TesseractModule
 
 			using (var img = new Bitmap(width, height, PixelFormat.Format32bppArgb))
 			{
-				var bitmapData = new Rectangle(0, 0, img.Width, img.Height);
+				var rect = new Rectangle(0, 0, img.Width, img.Height);
 
-				var data = img.LockBits(bitmapData, ImageLockMode.WriteOnly, img.PixelFormat);
+				var data = img.LockBits(rect, ImageLockMode.WriteOnly, img.PixelFormat);
 				try
 				{
-					var scan0 = data.Scan0;
 					// Assumes the rendered bytes fill exactly width*height*4 bytes, matching the
 					// 32bpp ARGB bitmap; a longer buffer would overrun the locked bits.
-					Marshal.Copy(rawBytes, 0, scan0, rawBytes.Length);
+					Marshal.Copy(rawBytes, 0, data.Scan0, rawBytes.Length);
 				}
 				finally
 				{
