@@ -72,7 +72,7 @@ namespace Workflows.TesseractModule
 		/// A new pix with the managed image's contents.
 		/// </returns>
 		/// <exception cref="System.IO.IOException">
-		/// See <see cref="ExternalInterop.LeptonicaAPI.pixRead"/> for details.
+		/// See <see cref="Tesseract.Interop.ILeptonicaApiSignatures.pixRead"/> for details.
 		/// </exception>
 		/// <exception cref="TesseractException">
 		/// See <see cref="ExternalInterop.TessAPI.pixRead"/> for details.
@@ -93,7 +93,7 @@ namespace Workflows.TesseractModule
 		/// A new pix with the file.
 		/// </returns>
 		/// <exception cref="System.IO.IOException">
-		/// See <see cref="ExternalInterop.LeptonicaAPI.pixRead"/> for details.
+		/// See <see cref="Tesseract.Interop.ILeptonicaApiSignatures.pixRead"/> for details.
 		/// </exception>
 		/// <exception cref="TesseractException">
 		/// See <see cref="ExternalInterop.TessAPI.pixRead"/> for details.
@@ -114,7 +114,7 @@ namespace Workflows.TesseractModule
 		/// A new pix with the image's contents.
 		/// </returns>
 		/// <exception cref="System.IO.IOException">
-		/// See <see cref="ExternalInterop.LeptonicaAPI.pixRead"/> for details.
+		/// See <see cref="Tesseract.Interop.ILeptonicaApiSignatures.pixRead"/> for details.
 		/// </exception>
 		/// <exception cref="TesseractException">
 		/// See <see cref="ExternalInterop.TessAPI.pixRead"/> for details.
@@ -141,7 +141,7 @@ namespace Workflows.TesseractModule
 		/// A new pix with the image's contents.
 		/// </returns>
 		/// <exception cref="System.IO.IOException">
-		/// See <see cref="ExternalInterop.LeptonicaAPI.pixRead"/> for details.
+		/// See <see cref="Tesseract.Interop.ILeptonicaApiSignatures.pixRead"/> for details.
 		/// </exception>
 		/// <exception cref="TesseractException">
 		/// See <see cref="ExternalInterop.TessAPI.pixRead"/> for details.
